@@ -134,7 +134,7 @@ public class Game : Program {
             menuGrid.Children.Add(bottomButtons);
             Grid.SetRow(bottomButtons, 3);
             updateButtonTextBlock = new TextBlock() {
-                Text = status == Status.INSTALLED || serverVersion == null ? "Check For Updates" : status == Status.UNINSTALLED ? "Install" : "Update",
+                Text = status == Status.INSTALLED || serverVersion == null ? "Check For Updates" : status == Status.NOT_INSTALLED ? "Install" : "Update",
                 TextAlignment = TextAlignment.Center,
                 Margin = new(5d)
             };
@@ -158,7 +158,7 @@ public class Game : Program {
                 Margin = new(5d)
             };
             launchButton = new Button() {
-                IsEnabled = status != Status.UNINSTALLED,
+                IsEnabled = status != Status.NOT_INSTALLED,
                 Content = new Viewbox() {
                     Child = launchButtonTextBlock
                 },
@@ -178,7 +178,7 @@ public class Game : Program {
     }
 
     public override async Task OnStatusChange() {
-        if(status != Status.UNINSTALLED) {
+        if(status != Status.NOT_INSTALLED) {
             await SetUIAsync(delegate {
                 launchButton.IsEnabled = true;
             });

@@ -185,7 +185,7 @@ namespace HexLauncher {
         public async Task UpdateClientVersionAsync()
         {
             clientVersion = await GetClientVersionAsync();
-            if (clientVersion != null && status == Status.NOT_INSTALLED) await SetStatusTextBlockAsync(status = Status.INSTALLED);
+            if (clientVersion != null && status != Status.INSTALLED) await SetStatusTextBlockAsync(status = Status.INSTALLED);
             if (changelogWebView != null) {
                 var changelog = await GetChangeLog();
                 await SetChangelogTextAsync(changelog);

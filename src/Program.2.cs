@@ -144,22 +144,22 @@ namespace HexLauncher {
                 updateButtonTextBlock.Text = "Checking For Updates...";
             });
             if (await UpdateAvailableAsync(true)) {
+                checkingupdates = false;
                 await SetUIAsync(() => {
                     updateButtonTextBlock.Text = clientVersion == null ? "Install" : "Update";
                     updateButton.Click -= CheckForUpdatesAsyncEvent;
                     updateButton.Click -= UpdateAsyncEvent;
                     updateButton.Click += UpdateAsyncEvent;
-                    checkingupdates = false;
                     updateButton.IsEnabled = true;
                 });
                 return true;
             } else {
+                checkingupdates = false;
                 await SetUIAsync(() => {
                     updateButtonTextBlock.Text = "Check For Updates";
                     updateButton.Click -= CheckForUpdatesAsyncEvent;
                     updateButton.Click -= UpdateAsyncEvent;
                     updateButton.Click += CheckForUpdatesAsyncEvent;
-                    checkingupdates = false;
                     updateButton.IsEnabled = true;
                 });
                 return false;
@@ -186,6 +186,7 @@ namespace HexLauncher {
         {
             clientVersion = await GetClientVersionAsync();
             if (clientVersion != null && status != Status.INSTALLED) await SetStatusTextBlockAsync(status = Status.INSTALLED);
+            else if (clientVersion == null && status != Status.NOT_INSTALLED) await SetStatusTextBlockAsync(status = Status.NOT_INSTALLED);
             if (changelogWebView != null) {
                 var changelog = await GetChangeLog();
                 await SetChangelogTextAsync(changelog);
@@ -203,8 +204,8 @@ namespace HexLauncher {
             else if (serverVersion == null)
                 return false;
             else for (int i = 0; i < 4; i++)
-                    if (serverVersion[i] > clientVersion[i])
-                        return true;
+                    if (serverVersion[i] != clientVersion[i])
+                        return serverVersion[i] > clientVersion[i];
             return false;
         }
 
@@ -269,10 +270,12 @@ namespace HexLauncher {
         public async Task<bool> DownloadFileAsync(string sourceURL, string destinationPath)
         {
             try {
-                using (HttpResponseMessage response = await MainWindow.httpClient.GetAsync(sourceURL))
-                using (FileStream file = new FileStream(destinationPath, FileMode.Create)) {
-                    await response.Content.CopyToAsync(file);
-                    return true;
+                using (HttpResponseMessage response = await MainWindow.httpClient.GetAsync(sourceURL)) {
+                    if (!response.IsSuccessStatusCode) return false;
+                    using (FileStream file = new FileStream(destinationPath, FileMode.Create)) {
+                        await response.Content.CopyToAsync(file);
+                        return true;
+                    }
                 }
             } catch {
                 return false;
@@ -337,11 +340,11 @@ namespace HexLauncher {
                 if (zippedFolder) {
                     Directory.CreateDirectory("temp");
                     string zipFile = "temp/" + name + ".zip";
-                    if (!await DownloadFileAsync(sourceURL, zipFile)) return;
+                    if (!await DownloadFileAsync(sourceURL, zipFile)) { await CheckForUpdatesAsync(); return; }
                     await SetUpdateButtonTextAsync("Installing...");
-                    if (!ExtractToDirectory(zipFile, directory)) return;
+                    if (!ExtractToDirectory(zipFile, directory)) { await CheckForUpdatesAsync(); return; }
                     File.Delete(zipFile);
-                } else if (!await DownloadFileAsync(sourceURL, directory + "/" + startupFile)) return;
+                } else if (!await DownloadFileAsync(sourceURL, directory + "/" + startupFile)) { await CheckForUpdatesAsync(); return; }
                 await SetUpdateButtonTextAsync("Finishing Up...");
                 using (StreamWriter sw = new StreamWriter(directory + "/version.txt"))
                     await sw.WriteAsync(GetVersionString(serverVersion));

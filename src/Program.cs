@@ -26,13 +26,18 @@ public class Dependency : Program {
                 Directory.CreateDirectory("temp");
                 string zipFile = "temp/" + name + ".zip";
                 if(!(await DownloadFileAsync(sourceURL, zipFile))) {
+                    await CheckForUpdatesAsync();
                     return;
                 }
                 await SetUpdateButtonTextAsync("Installing...");
-                ExtractToDirectory(zipFile, directory);
+                if(!ExtractToDirectory(zipFile, directory)) {
+                    await CheckForUpdatesAsync();
+                    return;
+                }
                 File.Delete(zipFile);
             } else {
                 if(!(await DownloadFileAsync(sourceURL, directory + "/" + startupFile))) {
+                    await CheckForUpdatesAsync();
                     return;
                 }
             }
@@ -213,12 +218,17 @@ public class Game : Program {
         if(zippedFolder) {
             Directory.CreateDirectory("temp");
             if(!(await DownloadFileAsync(sourceURL, "temp/" + name + ".zip"))) {
+                await CheckForUpdatesAsync();
                 return;
             }
             await SetUpdateButtonTextAsync("Installing...");
-            ExtractToDirectory("temp/" + name + ".zip", directory);
+            if(!ExtractToDirectory("temp/" + name + ".zip", directory)) {
+                await CheckForUpdatesAsync();
+                return;
+            }
         } else {
             if(!(await DownloadFileAsync(sourceURL, directory + "/" + startupFile))) {
+                await CheckForUpdatesAsync();
                 return;
             }
         }
@@ -281,7 +291,7 @@ class Launcher : Program {
     /// <param name="startupFile">The startup file inside the folder. Can be null.</param>
     /// <param name="versionURL">The URL to check for version numbers. Can be null.</param>
     /// <param name="changelogURL">The URL to get the changelog from. Can be null.</param>
-    public Launcher(string displayName, bool zippedFolder, string sourceURL = null, string startupFile = null, string versionURL = null, string changelogURL = null) : base(displayName, "HexLauncher", true, sourceURL, startupFile, versionURL, changelogURL, MainWindow.currentDirectory) { }
+    public Launcher(string displayName, bool zippedFolder, string sourceURL = null, string startupFile = null, string versionURL = null, string changelogURL = null) : base(displayName, "HexLauncher", zippedFolder, sourceURL, startupFile, versionURL, changelogURL, MainWindow.currentDirectory) { }
     public override async Task UpdateAsync() {
         await SetUpdateButtonTextAsync("Downloading...");
         await SetUIAsync(delegate {
@@ -292,6 +302,7 @@ class Launcher : Program {
             Directory.CreateDirectory("temp");
             string zipFile = "temp/" + name + ".zip";
             if(!(await DownloadFileAsync(sourceURL, zipFile))) {
+                await CheckForUpdatesAsync();
                 return;
             }
             await SetUpdateButtonTextAsync("Installing...");
@@ -301,6 +312,8 @@ class Launcher : Program {
         } else {
             File.Move(name + ".exe", "temp.exe"); // For self replacement
             if(!(await DownloadFileAsync(sourceURL, directory + "/" + startupFile))) {
+                File.Move("temp.exe", name + ".exe", true);
+                await CheckForUpdatesAsync();
                 return;
             }
         }

@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         Grid programGrid = new() {
             Margin = new(10)
         };
-        for(int i = 0; i < Math.Ceiling((float)programs.Count / (float)width); i++) {
+        for(int i = 0; i < Math.Ceiling((float)programs.Count / width); i++) {
             programGrid.RowDefinitions.Add(new() {
                 Height = new(1d, GridUnitType.Star)
             });

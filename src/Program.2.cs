@@ -63,7 +63,7 @@ namespace HexLauncher {
             this.changelogURL = changelogURL ?? $"https://games.example/{name}.html";
             this.directory = directory ?? name ?? "";
             this.startupFile = startupFile ?? name + ".exe";
-            menuTask = Task.Run(async () => { var i = await GetProgramMenuAsync(); return menu = i; });
+            menuTask = Task.Run(async () => { return menu = await GetProgramMenuAsync(); });
         }
 
         protected virtual async Task<object> GetProgramMenuAsync()
@@ -84,7 +84,6 @@ namespace HexLauncher {
                 menuGrid.Children.Add(gameNameGrid);
                 Grid.SetRow(gameNameGrid, 1);
                 changelogWebView = new WebView2();
-                changelogWebView = new WebView2 { };
                 changelogString = GetChangeLog();
                 menuGrid.Children.Add(changelogWebView);
                 Grid.SetRow(changelogWebView, 2);
@@ -176,8 +175,7 @@ namespace HexLauncher {
             if (serverVersion != null) {
                 this.serverVersion = serverVersion;
                 if (changelogWebView != null) {
-                    var changelog = await GetChangeLog();
-                    await SetChangelogTextAsync(changelog);
+                    await SetChangelogTextAsync(await GetChangeLog());
                 }
             }
         }
@@ -188,8 +186,7 @@ namespace HexLauncher {
             if (clientVersion != null && status != Status.INSTALLED) await SetStatusTextBlockAsync(status = Status.INSTALLED);
             else if (clientVersion == null && status != Status.NOT_INSTALLED) await SetStatusTextBlockAsync(status = Status.NOT_INSTALLED);
             if (changelogWebView != null) {
-                var changelog = await GetChangeLog();
-                await SetChangelogTextAsync(changelog);
+                await SetChangelogTextAsync(await GetChangeLog());
             }
         }
 
@@ -200,7 +197,7 @@ namespace HexLauncher {
                 await UpdateServerVersionAsync();
             }
             if (clientVersion == null)
-                return !(serverVersion == null);
+                return serverVersion != null;
             else if (serverVersion == null)
                 return false;
             else for (int i = 0; i < 4; i++)
@@ -240,7 +237,7 @@ namespace HexLauncher {
                     }
                 }
                 var css = await Program.css;
-                var page = "<html>"+
+                return "<html>"+
                                $"<style>{css}html{{overflow: visible;}}</style>"+
                                "<link href=\"https://fonts.googleapis.com/css?family=Raleway\" rel=\"stylesheet\">"+
                                "<head></head>"+
@@ -248,12 +245,10 @@ namespace HexLauncher {
                                    mainDiv +
                                "</body>"+
                        "</html>";
-                return page;
             } catch (Exception ex) {
-                var errorString = "Failed to get changelog: <br>" +
-                        ex.Message.Replace("\n", "<br>");
                 Console.WriteLine("Failed to get changelog for " + name + ":\n" + fullHtml + "\n" + ex.ToString());
-                return errorString;
+                return "Failed to get changelog: <br>" +
+                        ex.Message.Replace("\n", "<br>");
             }
         }
 

@@ -29,10 +29,8 @@ public class ProgramSelectButton : Button {
         grid.Children.Add(programNameViewbox);
         Grid.SetRow(programNameViewbox, 0);
         System.Windows.Controls.Image image = new();
-        BitmapImage bitmap;
         try {
-            bitmap = new BitmapImage(new Uri($"pack://application:,,,/data/icons/{program.name}.png", UriKind.Absolute));
-            image.Source = bitmap;
+            image.Source = new BitmapImage(new Uri($"pack://application:,,,/data/icons/{program.name}.png", UriKind.Absolute));
         } catch { }
         grid.Children.Add(image);
         Grid.SetRow(image, 1);

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         /* Dependency Programs */
         dependencyPrograms = new() {
             (launcher = new Launcher(windowTitle, true)),
-            (flash = new Dependency("Flashplayer", "flash", true, "https://launcher-downloads.example/Downloads/flashplayer_27_sa.zip", "flashplayer_27_sa.exe", null, ""))
+            (flash = new Dependency("Flashplayer", "flash", true, rootURL + "/Downloads/" + flashFileName + ".zip", flashFileName + ".exe", null, ""))
         };
         /* My Games */
         myGames = new() {

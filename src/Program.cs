@@ -61,7 +61,7 @@ public class Game : Program {
     public TextBlock launchButtonTextBlock;
     public bool launching;
     public Game(string displayName, string name, bool zippedFolder, string sourceURL = null, bool flash = false, string startupFile = null, string versionURL = null, string changelogURL = null) : base(displayName, name, zippedFolder,
-        sourceURL == null ? (flash ? "https://launcher-downloads.example/SWFs/" + name + ".swf" : sourceURL) : sourceURL,
+        sourceURL == null ? (flash ? MainWindow.rootURL + "/SWFs/" + name + ".swf" : sourceURL) : sourceURL,
         startupFile == null ? (flash ? name + ".swf" : startupFile) : startupFile,
         versionURL, changelogURL,
         "games/" + name
@@ -254,7 +254,7 @@ public class Game : Program {
         launchButtonTextBlock.Text = "Launching...";
         if(flash) {
             System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo() {
-                FileName = "\"" + MainWindow.currentDirectory + "/flash/flashplayer_27_sa.exe\"",
+                FileName = "\"" + MainWindow.currentDirectory + "/flash/" + MainWindow.flashFileName + ".exe\"",
                 Arguments = "\"" + MainWindow.currentDirectory + "/games/" + name + "/" + startupFile + "\"",
                 WorkingDirectory = directory
             };

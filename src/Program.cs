@@ -61,8 +61,8 @@ public class Game : Program {
     public TextBlock launchButtonTextBlock;
     public bool launching;
     public Game(string displayName, string name, bool zippedFolder, string sourceURL = null, bool flash = false, string startupFile = null, string versionURL = null, string changelogURL = null) : base(displayName, name, zippedFolder,
-        sourceURL == null ? (flash ? MainWindow.rootURL + "/SWFs/" + name + ".swf" : sourceURL) : sourceURL,
-        startupFile == null ? (flash ? name + ".swf" : startupFile) : startupFile,
+        sourceURL ?? (flash ? MainWindow.rootURL + "/SWFs/" + name + ".swf" : null),
+        startupFile ?? (flash ? name + ".swf" : null),
         versionURL, changelogURL,
         "games/" + name
     ) {

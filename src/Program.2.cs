@@ -80,9 +80,9 @@ namespace HexLauncher {
                 backToMainMenuButton.Click += MainWindow.mainWindow.MainMenuEvent;
                 menuGrid.Children.Add(backToMainMenuButton);
                 Grid.SetRow(backToMainMenuButton, 0);
-                var gameNameGrid = new Viewbox { Child = new TextBlock { Text = displayName, TextAlignment = TextAlignment.Center, FontWeight = FontWeights.Bold }, Margin = new Thickness(0, 0, 0, 5) };
-                menuGrid.Children.Add(gameNameGrid);
-                Grid.SetRow(gameNameGrid, 1);
+                var programName = new Viewbox { Child = new TextBlock { Text = displayName, TextAlignment = TextAlignment.Center, FontWeight = FontWeights.Bold }, Margin = new Thickness(0, 0, 0, 5) };
+                menuGrid.Children.Add(programName);
+                Grid.SetRow(programName, 1);
                 changelogWebView = new WebView2();
                 changelogString = GetChangeLog();
                 menuGrid.Children.Add(changelogWebView);
